@@ -494,7 +494,7 @@ namespace usb_hid_dev
         static byte[] m_strSpiFlashData_Write;
         static int m_strSpiFlashData_Write_Length;
 
-        static float m_Do_Percent = 0;
+        static volatile float m_Do_Percent = 0;
         static UInt32 Address;
         static UInt32 size;
         static byte[] m_ReadData_to_Ret;
