@@ -21,9 +21,15 @@ if (args.Length == 3 && args[0] == "write")
 {
     byte[] data = File.ReadAllBytes(args[2]);
     flash.StartWriteSpiFlash(ParseNumber(args[1]), data, data.Length);
-    while (flash.Get_D0_Percent() < 100)
+    while (flash.Get_D0_Percent() >= 0 && flash.Get_D0_Percent() < 100)
         Thread.Sleep(50);
-    Console.WriteLine("Wrote " + data.Length + " bytes at " + args[1]);
+    if (flash.Get_D0_Percent() < 0)
+    {
+        Console.WriteLine("The board refused the data.");
+        result = 1;
+    }
+    else
+        Console.WriteLine("Wrote " + data.Length + " bytes at " + args[1]);
 }
 else if (args.Length == 4 && args[0] == "read")
 {

@@ -297,7 +297,8 @@ namespace usb_hid_dev
             m_Is_t1_run = true;
             if (m_t1_Write.IsAlive == false)
             {
-
+                if (m_t1_Write.ThreadState == System.Threading.ThreadState.Stopped)
+                    m_t1_Write = new Thread(new ThreadStart(Thread_WriteSpiFlash));
                 m_t1_Write.Start();
             }
 
@@ -326,13 +327,19 @@ namespace usb_hid_dev
                         var strSpiFlashData_splite = new byte[size_one];
                         for (int j = 0; j < size_one; j++)
                             strSpiFlashData_splite[j] = m_strSpiFlashData_Write[i + j];
-                        V313_Flash.WriteSpiFlash_base(V313_Flash.m_Address_Write, strSpiFlashData_splite, true);
+                        if (V313_Flash.WriteSpiFlash_base(V313_Flash.m_Address_Write, strSpiFlashData_splite, true) == false)
+                        {
+                            m_Do_Percent = -1; // 写失败
+                            Console.Write("----------write failed!!\r\n");
+                            break;
+                        }
 
                         m_Address_Write += 264;
                     }
 
                     Console.WriteLine("Use {0}ms\r\n", (System.Environment.TickCount - start_tick));
-                    m_Do_Percent = 100;
+                    if (m_Do_Percent >= 0)
+                        m_Do_Percent = 100;
                     Console.Write("----------write end -----------\r\n");
                 }
                 Thread.Sleep(200);
@@ -405,7 +412,7 @@ namespace usb_hid_dev
                 }
                 for (int i = 0; ((rcv != null) && (i < rcv.Length)); i++)
                 {
-                    if (cur_pos < (rcv.Length)) // 避免数组越界
+                    if (cur_pos < size) // 避免数组越界
                         ret[cur_pos++] = rcv[i];
                     if (cur_pos >= size)
                     {

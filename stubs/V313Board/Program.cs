@@ -16,6 +16,9 @@ public static class Board
     public const string Version = "V313 stand-in 1.0";
     public const int FlashSize = 4 * 1024 * 1024;
 
+    // Answers longer than this go out as several messages, as a board may send a long answer in parts.
+    public static int MessageSize = int.MaxValue;
+
     const int ReportSize = 65;
     const int PieceSize = 63;
 
@@ -97,8 +100,14 @@ public static class Board
 
     static byte[] WithChecksum(byte[] data) => [.. data, Sum(data)];
 
-    // Pieces of 63 bytes, ended by a shorter one (zero-length after a whole number of pieces).
     static void SendAnswer(Stream port, byte[] answer)
+    {
+        for (int start = 0; start < answer.Length; start += MessageSize)
+            SendMessage(port, answer[start..Math.Min(answer.Length, start + MessageSize)]);
+    }
+
+    // Pieces of 63 bytes, ended by a shorter one (zero-length after a whole number of pieces).
+    static void SendMessage(Stream port, byte[] answer)
     {
         for (int at = 0; ; at += PieceSize)
         {

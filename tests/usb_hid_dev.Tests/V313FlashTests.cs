@@ -28,13 +28,13 @@ public class V313FlashTests : IClassFixture<BoardFixture>
         return data;
     }
 
-    void Write(uint address, byte[] data)
+    float Write(uint address, byte[] data)
     {
         flash.StartWriteSpiFlash(address, data, data.Length);
         var clock = Stopwatch.StartNew();
-        while (flash.Get_D0_Percent() < 100 && clock.ElapsedMilliseconds < 30000)
+        while (flash.Get_D0_Percent() >= 0 && flash.Get_D0_Percent() < 100 && clock.ElapsedMilliseconds < 30000)
             Thread.Sleep(20);
-        Assert.Equal(100, flash.Get_D0_Percent());
+        return flash.Get_D0_Percent();
     }
 
     byte[] Read(uint address, uint size)
@@ -55,15 +55,26 @@ public class V313FlashTests : IClassFixture<BoardFixture>
     public void WrittenBytesReadBackAtOnce()
     {
         byte[] data = RandomBytes(1000, 1);
-        Write(0x1234, data);
+        Assert.Equal(100, Write(0x1234, data));
         Assert.Equal(data, Read(0x1234, 1000));
+
+        // The same read, with each chunk's answer sent as several messages.
+        Board.MessageSize = 100;
+        try
+        {
+            Assert.Equal(data, Read(0x1234, 1000));
+        }
+        finally
+        {
+            Board.MessageSize = int.MaxValue;
+        }
     }
 
     [Fact]
     public void LargeReadRunsOnTheReadThread()
     {
         byte[] data = RandomBytes(150000, 2);
-        Write(0x20000, data);
+        Assert.Equal(100, Write(0x20000, data));
         Assert.Equal(data, Read(0x20000, 150000));
         Assert.Equal(100, flash.Get_D0_Percent());
         Assert.False(flash.Get_Is_t2_run());
@@ -74,10 +85,21 @@ public class V313FlashTests : IClassFixture<BoardFixture>
     {
         // A write of 57 bytes is a 63-byte message; a read of 62 bytes is a 63-byte answer.
         byte[] data = RandomBytes(57, 3);
-        Write(0x300000, data);
+        Assert.Equal(100, Write(0x300000, data));
         byte[] back = Read(0x300000, 62);
         Assert.Equal(data, back.Take(57));
         Assert.All(back.Skip(57), b => Assert.Equal(0xFF, b));
+    }
+
+    [Fact]
+    public void WriteThreadReportsARefusedBlockAndStartsAgainAfterItEnds()
+    {
+        // The board refuses the block that runs past the end of the flash.
+        Assert.Equal(-1, Write(Board.FlashSize - 100, RandomBytes(264, 4)));
+
+        V313_Flash.m_Is_t1_run = false;
+        Thread.Sleep(500);
+        Assert.Equal(100, Write(0x3000, RandomBytes(10, 5)));
     }
 
     [Fact]
