@@ -264,7 +264,7 @@ namespace usb_hid_dev
                     if ((ret = ChecksumThenRemoveIt(ret)) != null)
                     {
 
-                        for (int i = 0; i < (int)(ret.Length); i++)
+                        for (int i = 0; i < ret.Length; i++)
                             ret_total[cur_pos++] = ret[i];
 
                         if (cur_pos >= (int)size)
@@ -437,8 +437,7 @@ namespace usb_hid_dev
             b[1] = (byte)(data >> 8);
             b[2] = (byte)(data >> 16);
             b[3] = (byte)(data >> 24);
-            string decString = System.Text.Encoding.Default.GetString(b);
-            return decString;
+            return System.Text.Encoding.Default.GetString(b);
         }
 
         static byte hex_to_asc(byte ch_in)
@@ -461,21 +460,19 @@ namespace usb_hid_dev
                 b[3 * i + 1] = hex_to_asc((byte)(ch & 0x0f));
                 b[3 * i + 2] = ((byte)(' '));
             }
-            string decString = System.Text.Encoding.Default.GetString(b);
-            return decString;
+            return System.Text.Encoding.Default.GetString(b);
         }
         static string hex_to_print_format(byte[] buf_in)
         {
             byte[] b = new byte[buf_in.Length * 3];
             for (int i = 0; i < buf_in.Length; i++)
             {
-                byte ch = (byte)buf_in.ElementAt(i);
+                byte ch = buf_in.ElementAt(i);
                 b[3 * i] = hex_to_asc((byte)(ch >> 4));
                 b[3 * i + 1] = hex_to_asc((byte)(ch & 0x0f));
                 b[3 * i + 2] = ((byte)(' '));
             }
-            string decString = System.Text.Encoding.Default.GetString(b);
-            return decString;
+            return System.Text.Encoding.Default.GetString(b);
         }
 
         static private usb_hid_dev usb_dev = null;
